@@ -2,7 +2,7 @@ using System;
 using torneTec.Common.Automation.EventManagement;
 using torneTec.Common.Automation.Events.Context;
 using System.Runtime.InteropServices;
-using torneTec.Common.Automation.STAInvoker;
+using static torneTec.Common.Automation.STAInvoker;
 using torneTec.Common.Automation.Events.Resources;
 
 namespace torneTec.Common.Automation.Events.Automation
@@ -43,7 +43,7 @@ namespace torneTec.Common.Automation.Events.Automation
         ConnectedEvent connectedEvent = EventSink.GetEventConnection(this.name);
         if (connectedEvent == null)
         {
-          throw new System.Runtime.InteropServices.COMException(NonLocalizable.InternalErrors.EventNotConnected, -2147467259);
+          throw new System.Runtime.InteropServices.COMException(Resources.NonLocalizable.InternalErrors.EventNotConnected, -2147467259);
         }
         return connectedEvent;
       }

@@ -11,7 +11,6 @@ using torneTec.Common.Automation.Events;
 using torneTec.Common.Automation.Events.Automation;
 using torneTec.Common.Automation.Events.Sink;
 using torneTec.Common.Automation.Events.Utils;
-using torneTec.Common.Automation.Events.Editor;
 using torneTec.Common.Automation.Events.Manager;
 using Messages = torneTec.AutomationEventServices.Messages;
 

@@ -119,9 +119,9 @@ namespace torneTec.Common.Automation.Events.Manager
             if (rootObject == null)
                 throw new ArgumentNullException();
 
-            foreach (EventContext context in this.contexts)
+            foreach (EventContext existingContext in this.contexts)
             {
-                if (context.Name == contextName)
+                if (existingContext.Name == contextName)
                     throw new ArgumentException("Duplicate context name.");
             }
 
