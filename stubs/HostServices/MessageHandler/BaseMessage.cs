@@ -60,8 +60,8 @@ namespace torneTec.Common.MessageHandler
 
         public override string ToString()
         {
-            return string.Format("{0}{1} {2} {3}.{4} #{5}: {6}", new string(' ', 2 * Depth), Severity, ModuleName,
-                MainModuleNumber, SubModuleNumber, MessageCode, string.Join(" | ", parameters));
+            return string.Format("{0}{1} {2} ({3} {4}.{5} #{6}): {7}", new string(' ', 2 * Depth), Severity, GetType().Name,
+                ModuleName, MainModuleNumber, SubModuleNumber, MessageCode, string.Join(" | ", parameters));
         }
     }
 }

@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Text;
+using torneTec.Common.Automation.Events.Manager;
+using torneTec.Common.IO;
+using torneTec.PythonServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace torneTec.Common.Automation.Events.Tests
+{
+    /// <summary>
+    /// What a host does: an event manager on the Python services with one context on a tree of
+    /// sources (Root with children A (id 1) and B (id 2), A with child C (id 5)).
+    /// </summary>
+    public sealed class TestHost : IDisposable
+    {
+        public const string ContextName = "ctx";
+
+        public readonly EventManager Manager = new EventManager();
+        public readonly TestSource Root = new TestSource("Root");
+        public readonly TestSource A;
+        public readonly TestSource B;
+        public readonly TestSource C;
+
+        public TestHost()
+        {
+            A = new TestSource("A", 1, Root);
+            B = new TestSource("B", 2, Root);
+            C = new TestSource("C", 5, A);
+            Manager.SetEventInvoker(new PythonEventInvoker());
+            Manager.SetCodeServices(new PythonCodeServices());
+            Manager.CreateContext(ContextName, "Context", Root);
+        }
+
+        /// <summary>
+        /// An events file of this context with the given code and source elements.
+        /// </summary>
+        public static string EventsFile(string code, string sources)
+        {
+            string handlers = code.Length > 0 ? "<handlers>" + code + "</handlers>" : "";
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?><events version=\"1.0\" context=\"" + ContextName + "\">" + handlers + sources + "</events>";
+        }
+
+        public static string Event(string name, string function, bool enabled = true)
+        {
+            return "<event name=\"" + name + "\" function=\"" + function + "\" nofunction=\"0\" enabled=\"" + (enabled ? "1" : "0") + "\" />";
+        }
+
+        public void Load(string xml)
+        {
+            Manager.LoadContext(ContextName, new ManagedIStream(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
+        }
+
+        /// <summary>
+        /// Loads the file and connects the context to the sources.
+        /// </summary>
+        public void Connect(string xml)
+        {
+            Load(xml);
+            Manager.CreateConnections(ContextName);
+        }
+
+        public string Save()
+        {
+            MemoryStream stream = new MemoryStream();
+            Manager.SaveContext(ContextName, new ManagedIStream(stream));
+            return new StreamReader(new MemoryStream(stream.ToArray())).ReadToEnd();
+        }
+
+        /// <summary>
+        /// Runs the action and returns what it wrote to standard error.
+        /// </summary>
+        public static string Messages(Action action)
+        {
+            TextWriter original = Console.Error;
+            StringWriter writer = new StringWriter();
+            Console.SetError(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(original);
+            }
+            return writer.ToString();
+        }
+
+        public void Dispose()
+        {
+            Manager.Dispose();
+        }
+    }
+}

@@ -1,0 +1,137 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using torneTec.Common.Automation.Events;
+
+namespace torneTec.Common.Automation.Events.Tests
+{
+    public class Payload
+    {
+        public string Text { get; set; }
+        public int Count { get; set; }
+    }
+
+    public delegate void PayloadHandler(Payload payload);
+
+    public delegate void ValueHandler(int value, string text);
+
+    /// <summary>
+    /// A host object with CLR events: a node of a tree of event sources.
+    /// </summary>
+    public class TestSource : IEventSourceInformation, IEventSourceInformationDynamic
+    {
+        private readonly List<TestSource> children = new List<TestSource>();
+        private readonly TestSource parent;
+        private string name;
+
+        public TestSource(string name, int id = 0, TestSource parent = null)
+        {
+            this.name = name;
+            Id = id;
+            this.parent = parent;
+            if (parent != null)
+            {
+                parent.children.Add(this);
+            }
+        }
+
+        public int Id { get; private set; }
+
+        public IEventSourceCallbacks Callbacks { get; private set; }
+
+        [Description("Raised when the payload changes.")]
+        public event PayloadHandler Changed;
+
+        public event ValueHandler ValueSet;
+
+        public void RaiseChanged(Payload payload)
+        {
+            if (Changed != null)
+            {
+                Changed(payload);
+            }
+        }
+
+        public void RaiseValueSet(int value, string text)
+        {
+            if (ValueSet != null)
+            {
+                ValueSet(value, text);
+            }
+        }
+
+        public bool HasHandlers
+        {
+            get { return Changed != null || ValueSet != null; }
+        }
+
+        public string Name
+        {
+            get { return name; }
+            set
+            {
+                name = value;
+                Callbacks.NameChanged();
+            }
+        }
+
+        public int[] UniqueKey
+        {
+            get
+            {
+                if (parent == null)
+                {
+                    return null;
+                }
+                List<int> key = new List<int>(parent.UniqueKey ?? new int[0]);
+                key.Add(Id);
+                return key.ToArray();
+            }
+        }
+
+        public IEventSourceInformation Parent
+        {
+            get { return parent; }
+        }
+
+        public IEventSourceInformations Children
+        {
+            get { return new TestSources(children); }
+        }
+
+        public IEventSourceInformation GetSourceInfoByID(int id)
+        {
+            return children.Find(child => child.Id == id);
+        }
+
+        public void SetCallbacks(IEventSourceCallbacks callbacks)
+        {
+            Callbacks = callbacks;
+        }
+
+        private class TestSources : IEventSourceInformations
+        {
+            private readonly List<TestSource> sources;
+
+            public TestSources(List<TestSource> sources)
+            {
+                this.sources = sources;
+            }
+
+            public int Count
+            {
+                get { return sources.Count; }
+            }
+
+            public IEventSourceInformation Item(int index)
+            {
+                return sources[index];
+            }
+
+            public IEnumerator GetEnumerator()
+            {
+                return sources.GetEnumerator();
+            }
+        }
+    }
+}
