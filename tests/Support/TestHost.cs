@@ -40,7 +40,8 @@ namespace torneTec.Common.Automation.Events.Tests
         public static string EventsFile(string code, string sources)
         {
             string handlers = code.Length > 0 ? "<handlers>" + code + "</handlers>" : "";
-            return "<?xml version=\"1.0\" encoding=\"utf-8\"?><events version=\"1.0\" context=\"" + ContextName + "\">" + handlers + sources + "</events>";
+            string content = handlers + sources;
+            return "<?xml version=\"1.0\" encoding=\"utf-8\"?><events version=\"1.0\" context=\"" + ContextName + "\"" + (content.Length > 0 ? ">" + content + "</events>" : " />");
         }
 
         public static string Event(string name, string function, bool enabled = true)
