@@ -49,9 +49,9 @@ namespace torneTec.Common.Automation.Events.Tests
             return "<event name=\"" + name + "\" function=\"" + function + "\" nofunction=\"0\" enabled=\"" + (enabled ? "1" : "0") + "\" />";
         }
 
-        public void Load(string xml)
+        public void Load(string xml, string contextName = ContextName)
         {
-            Manager.LoadContext(ContextName, new ManagedIStream(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
+            Manager.LoadContext(contextName, new ManagedIStream(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -99,9 +100,17 @@ namespace torneTec.Common.Automation.Events.Tests
             get { return new TestSources(children); }
         }
 
+        /// <summary>
+        /// An unknown id throws: null would stand for a child that exists but is closed.
+        /// </summary>
         public IEventSourceInformation GetSourceInfoByID(int id)
         {
-            return children.Find(child => child.Id == id);
+            TestSource child = children.Find(source => source.Id == id);
+            if (child == null)
+            {
+                throw new ArgumentOutOfRangeException("id");
+            }
+            return child;
         }
 
         public void SetCallbacks(IEventSourceCallbacks callbacks)
