@@ -75,16 +75,28 @@ namespace torneTec.Common.Automation.Events.Tests
         /// </summary>
         public static string Messages(Action action)
         {
-            TextWriter original = Console.Error;
+            return Capture(action, Console.Error, Console.SetError);
+        }
+
+        /// <summary>
+        /// Runs the action and returns what it wrote to standard output.
+        /// </summary>
+        public static string Printed(Action action)
+        {
+            return Capture(action, Console.Out, Console.SetOut);
+        }
+
+        private static string Capture(Action action, TextWriter original, Action<TextWriter> redirect)
+        {
             StringWriter writer = new StringWriter();
-            Console.SetError(writer);
+            redirect(writer);
             try
             {
                 action();
             }
             finally
             {
-                Console.SetError(original);
+                redirect(original);
             }
             return writer.ToString();
         }

@@ -66,9 +66,18 @@ namespace torneTec.Common.Automation.Events.Tests
             get { return Changed != null || ValueSet != null; }
         }
 
+        /// <summary>
+        /// The thread that last read the name.
+        /// </summary>
+        public int NameReadOnThread { get; private set; }
+
         public string Name
         {
-            get { return name; }
+            get
+            {
+                NameReadOnThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
+                return name;
+            }
             set
             {
                 name = value;
