@@ -125,9 +125,8 @@ namespace torneTec.Common.Automation.Events.Context
 
     internal bool IsAutomated
     {
-      // Note that this is true when no facade has been created; the pruning and removal checks
-      // rely on this exact meaning.
-      get { return automationFacade == null; }
+      // True when an automation facade has been handed out for this sink.
+      get { return automationFacade != null; }
     }
 
     private static bool ParseBooleanAttribute(string value, bool defaultValue)

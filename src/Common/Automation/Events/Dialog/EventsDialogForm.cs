@@ -630,9 +630,8 @@ namespace torneTec.Common.Automation.Events.Dialog
                     currentNode.TreeView.Focus();
                     if (tabControlEvents.SelectedIndex != selectedIndex)
                     {
-                        // The tab changed during the search. The index passed here is Count - 1,
-                        // and not necessarily the tab where the node was found.
-                        UpdateTabControlIndexDependentElements(contextContainers.Count - 1);
+                        // The tab changed during the search: update for the tab where the node was found.
+                        UpdateTabControlIndexDependentElements(tabControlEvents.SelectedIndex);
                     }
                     else
                     {
