@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
+using torneTec.Common.Automation.EventManagement;
+using torneTec.Common.Configuration;
+using torneTec.Common.HelpAccess;
 using torneTec.Common.Automation.Events.Dialog;
 using Xunit;
 
@@ -7,9 +13,16 @@ namespace torneTec.Common.Automation.Events.Tests
 {
     public class DialogTests
     {
-        private static EventsDialog Dialog(TestHost host)
+        private static EventsDialog Dialog(TestHost host, string file = null)
         {
-            host.Manager.LoadContext(TestHost.ContextName, null);
+            if (file == null)
+            {
+                host.Manager.LoadContext(TestHost.ContextName, null);
+            }
+            else
+            {
+                host.Load(file);
+            }
             host.Manager.CreateConnections(TestHost.ContextName);
             EventsDialog dialog = new EventsDialog();
             dialog.SetEventManager(host.Manager);
@@ -118,6 +131,176 @@ namespace torneTec.Common.Automation.Events.Tests
 
                 Assert.Equal(@"Root\B\ValueSet", reselected);
                 Assert.Equal(@"Root\A\C\ValueSet", selectedSource);
+            }
+        }
+
+        private class Settings : IReadSettings, IWriteSettings
+        {
+            public readonly Dictionary<string, int> Values = new Dictionary<string, int>();
+
+            public int ReadInt32(string key, string valueName, int defaultValue)
+            {
+                if (valueName == "Broken")
+                {
+                    throw new InvalidOperationException("unreadable settings");
+                }
+                int value;
+                return Values.TryGetValue(key + "." + valueName, out value) ? value : defaultValue;
+            }
+
+            public void WriteInt32(string key, string valueName, int value)
+            {
+                Values[key + "." + valueName] = value;
+            }
+        }
+
+        private class HelpManager : IHelpManager
+        {
+            public readonly List<string> Calls = new List<string>();
+
+            public void DisplayHelp(string helpFile, int helpId, HelpCommands command, int data)
+            {
+                Calls.Add(helpFile + "," + helpId + "," + command + "," + data);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreReadAtOpeningAndWrittenAtClosing()
+        {
+            using (TestHost host = new TestHost())
+            {
+                Settings settings = new Settings();
+                settings.Values["EventsDialog.SizeWidth"] = 820;
+                settings.Values["EventsDialog.VerticalSplitterDistance"] = 250;
+                EventsDialog dialog = Dialog(host);
+                dialog.SetSettingsReader(settings);
+                dialog.SetSettingsWriter(settings);
+                int width = 0;
+                int splitter = 0;
+
+                DialogDriver.Show(dialog, d =>
+                {
+                    width = d.Form.Width;
+                    splitter = d.Field<SplitContainer>("splitContainerVertical").SplitterDistance;
+                    d.Form.Width = 850;
+                    d.Click("buttonCancel");
+                });
+
+                Assert.Equal(820, width);
+                Assert.Equal(250, splitter);
+                Assert.Equal(850, settings.Values["EventsDialog.SizeWidth"]);
+                Assert.Equal(6, settings.Values.Count);
+            }
+        }
+
+        [Fact]
+        public void HelpButtonAndF1ShowTheHelpID()
+        {
+            using (TestHost host = new TestHost())
+            {
+                HelpManager help = new HelpManager();
+                EventsDialog dialog = Dialog(host);
+                dialog.SetHelpManager(help);
+                dialog.SetHelpID(4711);
+
+                DialogDriver.Show(dialog,
+                    d => d.Click("buttonHelp"),
+                    d =>
+                    {
+                        d.Form.GetType().GetMethod("OnHelpRequested", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d.Form, new object[] { new HelpEventArgs(Point.Empty) });
+                        d.Click("buttonCancel");
+                    });
+
+                Assert.Equal(new[] { ",4711,HELP_CONTEXT,0", ",4711,HELP_CONTEXT,0" }, help.Calls);
+            }
+        }
+
+        [Fact]
+        public void ADialogThatCannotOpenIsReportedAndRethrows()
+        {
+            using (TestHost host = new TestHost())
+            {
+                EventsDialog dialog = Dialog(host);
+                dialog.SetSettingsReader(new BrokenSettings());
+
+                string messages = TestHost.Messages(() => Assert.Throws<InvalidOperationException>(() => dialog.ShowDialog(null)));
+
+                Assert.Contains("Error CannotShowEventsDialog", messages);
+                Assert.Contains("  Error InternalError (AutomationEventServices 216.1 #8): unreadable settings", messages);
+            }
+        }
+
+        private class BrokenSettings : IReadSettings
+        {
+            public int ReadInt32(string key, string valueName, int defaultValue)
+            {
+                throw new InvalidOperationException("unreadable settings");
+            }
+        }
+
+        [Fact]
+        public void OKAfterSynchronizeReleasesTheSinksOfSourcesLeftWithoutConnections()
+        {
+            using (TestHost host = new TestHost())
+            {
+                EventsDialog dialog = Dialog(host, TestHost.EventsFile("def On_Root_B_Changed(payload):\n    pass\n",
+                    "<source key=\"2\">" + TestHost.Event("Changed", "On_Root_B_Changed") + "</source>"));
+                DialogDriver driver = null;
+
+                bool changed = DialogDriver.Show(dialog,
+                    d => { driver = d; d.Press(Keys.Control | Keys.S); },
+                    d => { d.Answers.Enqueue(DialogResult.Yes); d.Select("B", "Changed"); d.Click("toolStripButtonDelete"); },
+                    d => d.Click("buttonOK"));
+
+                Assert.True(changed);
+                Assert.Single(driver.MessageBoxes);
+                Assert.Null(host.B.Callbacks);
+                Assert.Equal(TestHost.EventsFile("", ""), host.Save());
+            }
+        }
+
+        [Fact]
+        public void AFacadeTakenWhileTheDialogIsOpenStaysConnectedAfterOK()
+        {
+            using (TestHost host = new TestHost())
+            {
+                IEmEventSource a = null;
+                DialogDriver.Show(Dialog(host),
+                    d => a = ((IEmEventContext)host.Manager.GetContextAutomation(TestHost.ContextName)).EventSource.Children.Item("A"),
+                    d => d.Click("buttonOK"));
+
+                Assert.Equal("A", a.Name);
+            }
+        }
+
+        [Fact]
+        public void ASourceFoundInAnotherTabGetsTheButtonsOfItsEvent()
+        {
+            using (TestHost host = new TestHost())
+            {
+                host.Manager.CreateContext("other", null, new TestSource("Other"));
+                host.Manager.LoadContext("other", null);
+                host.Manager.CreateConnections("other");
+                EventsDialog first = Dialog(host);
+                DialogDriver.Show(first, d => d.Tabs.SelectedIndex = 1, d => d.Select("Changed"), d => d.Click("buttonCancel"));
+                int tab = -1;
+                string selected = null;
+                bool generate = false;
+
+                EventsDialog second = Dialog(host);
+                second.DialogState = first.DialogState;
+                second.SetSelectedEventSource(host.A);
+                DialogDriver.Show(second, d =>
+                {
+                    tab = d.Tabs.SelectedIndex;
+                    selected = d.Tree.SelectedNode.FullPath;
+                    generate = d.Enabled("toolStripButtonGenerate");
+                    d.Click("buttonCancel");
+                });
+
+                Assert.Equal(0, tab);
+                Assert.Equal(@"Root\A\Changed", selected);
+                Assert.True(generate);
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
 using torneTec.Common.Automation.Events;
 
 namespace torneTec.Common.Automation.Events.Tests
@@ -40,7 +39,6 @@ namespace torneTec.Common.Automation.Events.Tests
 
         public IEventSourceCallbacks Callbacks { get; private set; }
 
-        [Description("Raised when the payload changes.")]
         public event PayloadHandler Changed;
 
         public event ValueHandler ValueSet;
