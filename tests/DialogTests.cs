@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using torneTec.Common.Automation.EventManagement;
 using torneTec.Common.Configuration;
 using torneTec.Common.HelpAccess;
+using torneTec.Common.Visualization;
 using torneTec.Common.Automation.Events.Dialog;
 using Xunit;
 
@@ -301,6 +302,59 @@ namespace torneTec.Common.Automation.Events.Tests
                 Assert.Equal(0, tab);
                 Assert.Equal(@"Root\A\Changed", selected);
                 Assert.True(generate);
+            }
+        }
+
+        private class IconSource : TestSource, IIconProvider
+        {
+            public IconSource(TestSource parent)
+                : base("WithIcon", 7, parent)
+            {
+            }
+
+            public Icon Icon
+            {
+                get { return SystemIcons.Information; }
+            }
+        }
+
+        private class HandleSource : TestSource, IUnmanagedIconProvider
+        {
+            private readonly Bitmap bitmap = new Bitmap(16, 16);
+
+            public HandleSource(TestSource parent)
+                : base("WithHandle", 8, parent)
+            {
+                IconHandle = bitmap.GetHbitmap();
+            }
+
+            public IntPtr IconHandle { get; private set; }
+
+            public IntPtr Detached { get; private set; }
+
+            public void HandleDetached(IntPtr iconHandle)
+            {
+                Detached = iconHandle;
+            }
+        }
+
+        [Fact]
+        public void SourcesThatProvideAnIconShowIt()
+        {
+            using (TestHost host = new TestHost())
+            {
+                new IconSource(host.B);
+                HandleSource withHandle = new HandleSource(host.B);
+                int[] images = null;
+
+                DialogDriver.Show(Dialog(host), d =>
+                {
+                    images = new[] { d.Select("A").ImageIndex, d.Select("B", "WithIcon").ImageIndex, d.Select("B", "WithHandle").ImageIndex };
+                    d.Click("buttonCancel");
+                });
+
+                Assert.Equal(new[] { 0, 7, 8 }, images);
+                Assert.Equal(withHandle.IconHandle, withHandle.Detached);
             }
         }
     }
