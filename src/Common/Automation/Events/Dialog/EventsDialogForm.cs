@@ -1275,13 +1275,12 @@ namespace torneTec.Common.Automation.Events.Dialog
                 internalAccess.SetServiceProvider(configuration.ServiceProvider);
                 newEditorControl.OnCaretPosChanged += editorControl_OnCaretPosChanged;
                 newEditorControl.OnCommandStateChanged += editorControl_OnCommandStateChanged;
+                contextContainer.Editor = newEditorControl;
 
                 newEditorControl.FullText = context.Code;
                 newEditorControl.IsReadOnly = dialogConfiguration.ReadOnly;
                 internalAccess.ClearUndoStack();
                 internalAccess.SetSavePoint();
-
-                contextContainer.Editor = newEditorControl;
             }
 
             ShowSelectedEditor();
@@ -1407,7 +1406,7 @@ namespace torneTec.Common.Automation.Events.Dialog
 
                 if (false == functionNameFoundInTree)
                 {
-                    richTextBoxInfo.Text = String.Format(Resources.EventNameNotFound);
+                    richTextBoxInfo.Text = Resources.EventNameNotFound;
                     richTextBoxInfo.ForeColor = Color.Red;
                 }
 
@@ -2224,7 +2223,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                             // image gets index 7.
                             imageIndex = treeViewImageList.Images.Count;
                             unmanagedIconHandles.Add(unmanagedIconHandle, imageIndex);
-                            treeViewImageList.Images.Add(bitmap);
+                            treeViewImageList.Images.Add(new Bitmap(bitmap));
                         }
                     }
                 }
