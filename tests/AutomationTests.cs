@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Threading;
-using System.Windows.Forms;
 using torneTec.Common.Automation.EventManagement;
 using torneTec.Common.FeatureManager;
 using torneTec.Common.LicenseManager;
@@ -181,35 +179,20 @@ namespace torneTec.Common.Automation.Events.Tests
         public void ACallFromAnotherThreadRunsOnTheThreadThatCreatedTheFacade()
         {
             TestHost host = null;
-            Form form = null;
-            int uiThread = 0;
-            ManualResetEvent ready = new ManualResetEvent(false);
-            Thread thread = new Thread(() =>
+            UiThread.Run(() =>
             {
-                form = new Form();
                 host = new TestHost();
                 Automation(host);
-                uiThread = Thread.CurrentThread.ManagedThreadId;
-                form.Load += (sender, e) => ready.Set();
-                Application.Run(form);
-                host.Dispose();
             });
-            thread.Start();
-            try
+            using (host)
             {
-                Assert.True(ready.WaitOne(30000));
                 IEmEventContext context = (IEmEventContext)host.Manager.GetContextAutomation(TestHost.ContextName);
 
                 IEmEventSources children = context.EventSource.Children;
 
                 Assert.Equal("A", children.Item(0).Name);
-                Assert.Equal(uiThread, host.A.NameReadOnThread);
+                Assert.Equal(UiThread.Id, host.A.NameReadOnThread);
                 Assert.Throws<ArgumentOutOfRangeException>(() => children.Item("C"));
-            }
-            finally
-            {
-                form.Invoke(new MethodInvoker(form.Close));
-                thread.Join();
             }
         }
     }

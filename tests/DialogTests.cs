@@ -14,29 +14,13 @@ namespace torneTec.Common.Automation.Events.Tests
 {
     public class DialogTests
     {
-        private static EventsDialog Dialog(TestHost host, string file = null)
-        {
-            if (file == null)
-            {
-                host.Manager.LoadContext(TestHost.ContextName, null);
-            }
-            else
-            {
-                host.Load(file);
-            }
-            host.Manager.CreateConnections(TestHost.ContextName);
-            EventsDialog dialog = new EventsDialog();
-            dialog.SetEventManager(host.Manager);
-            return dialog;
-        }
-
         [Fact]
         public void AHandlerGeneratedInTheDialogRunsAfterOK()
         {
             using (TestHost host = new TestHost())
             {
                 string code = null;
-                bool changed = DialogDriver.Show(Dialog(host),
+                bool changed = DialogDriver.Show(host.Dialog(),
                     d => d.Select("A", "Changed"),
                     d => d.Click("toolStripButtonGenerate"),
                     d => { code = d.Editor.FullText; d.Click("buttonOK"); });
@@ -55,7 +39,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                bool changed = DialogDriver.Show(Dialog(host),
+                bool changed = DialogDriver.Show(host.Dialog(),
                     d => d.Select("A", "Changed"),
                     d => d.Press(Keys.Control | Keys.N),
                     d => d.Click("buttonCancel"));
@@ -75,7 +59,7 @@ namespace torneTec.Common.Automation.Events.Tests
             using (TestHost host = new TestHost())
             {
                 DialogDriver driver = null;
-                bool changed = DialogDriver.Show(Dialog(host),
+                bool changed = DialogDriver.Show(host.Dialog(),
                     d => { d.Editor.FullText = "x = 1\ndef f(:\n    pass\n"; d.Click("buttonOK"); },
                     d =>
                     {
@@ -95,7 +79,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                EventsDialog dialog = Dialog(host);
+                EventsDialog dialog = host.Dialog();
                 dialog.ReadOnly = true;
                 DialogDriver.Show(dialog,
                     d => d.Select("A", "Changed"),
@@ -117,15 +101,15 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                EventsDialog first = Dialog(host);
+                EventsDialog first = host.Dialog();
                 DialogDriver.Show(first, d => d.Select("B", "ValueSet"), d => d.Click("buttonCancel"));
                 string reselected = null;
                 string selectedSource = null;
 
-                EventsDialog second = Dialog(host);
+                EventsDialog second = host.Dialog();
                 second.DialogState = first.DialogState;
                 DialogDriver.Show(second, d => { reselected = d.Tree.SelectedNode.FullPath; d.Click("buttonCancel"); });
-                EventsDialog third = Dialog(host);
+                EventsDialog third = host.Dialog();
                 third.DialogState = first.DialogState;
                 third.SetSelectedEventSource(host.C);
                 DialogDriver.Show(third, d => { selectedSource = d.Tree.SelectedNode.FullPath; d.Click("buttonCancel"); });
@@ -173,7 +157,7 @@ namespace torneTec.Common.Automation.Events.Tests
                 Settings settings = new Settings();
                 settings.Values["EventsDialog.SizeWidth"] = 820;
                 settings.Values["EventsDialog.VerticalSplitterDistance"] = 250;
-                EventsDialog dialog = Dialog(host);
+                EventsDialog dialog = host.Dialog();
                 dialog.SetSettingsReader(settings);
                 dialog.SetSettingsWriter(settings);
                 int width = 0;
@@ -200,7 +184,7 @@ namespace torneTec.Common.Automation.Events.Tests
             using (TestHost host = new TestHost())
             {
                 HelpManager help = new HelpManager();
-                EventsDialog dialog = Dialog(host);
+                EventsDialog dialog = host.Dialog();
                 dialog.SetHelpManager(help);
                 dialog.SetHelpID(4711);
 
@@ -221,10 +205,10 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                EventsDialog dialog = Dialog(host);
+                EventsDialog dialog = host.Dialog();
                 dialog.SetSettingsReader(new BrokenSettings());
 
-                string messages = TestHost.Messages(() => Assert.Throws<InvalidOperationException>(() => dialog.ShowDialog(null)));
+                string messages = TestHost.Messages(() => Assert.Throws<InvalidOperationException>(() => UiThread.Run(() => dialog.ShowDialog(null))));
 
                 Assert.Contains("Error CannotShowEventsDialog", messages);
                 Assert.Contains("  Error InternalError (AutomationEventServices 216.1 #8): unreadable settings", messages);
@@ -244,7 +228,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                EventsDialog dialog = Dialog(host, TestHost.EventsFile("def On_Root_B_Changed(payload):\n    pass\n",
+                EventsDialog dialog = host.Dialog(TestHost.EventsFile("def On_Root_B_Changed(payload):\n    pass\n",
                     "<source key=\"2\">" + TestHost.Event("Changed", "On_Root_B_Changed") + "</source>"));
                 DialogDriver driver = null;
 
@@ -263,10 +247,13 @@ namespace torneTec.Common.Automation.Events.Tests
         [Fact]
         public void AFacadeTakenWhileTheDialogIsOpenStaysConnectedAfterOK()
         {
-            using (TestHost host = new TestHost())
+            // Made on the UI thread, as a host does, so that the facades call back to that thread.
+            TestHost host = null;
+            UiThread.Run(() => host = new TestHost());
+            using (host)
             {
                 IEmEventSource a = null;
-                DialogDriver.Show(Dialog(host),
+                DialogDriver.Show(host.Dialog(),
                     d => a = ((IEmEventContext)host.Manager.GetContextAutomation(TestHost.ContextName)).EventSource.Children.Item("A"),
                     d => d.Click("buttonOK"));
 
@@ -282,13 +269,13 @@ namespace torneTec.Common.Automation.Events.Tests
                 host.Manager.CreateContext("other", null, new TestSource("Other"));
                 host.Manager.LoadContext("other", null);
                 host.Manager.CreateConnections("other");
-                EventsDialog first = Dialog(host);
+                EventsDialog first = host.Dialog();
                 DialogDriver.Show(first, d => d.Tabs.SelectedIndex = 1, d => d.Select("Changed"), d => d.Click("buttonCancel"));
                 int tab = -1;
                 string selected = null;
                 bool generate = false;
 
-                EventsDialog second = Dialog(host);
+                EventsDialog second = host.Dialog();
                 second.DialogState = first.DialogState;
                 second.SetSelectedEventSource(host.A);
                 DialogDriver.Show(second, d =>
@@ -347,7 +334,7 @@ namespace torneTec.Common.Automation.Events.Tests
                 HandleSource withHandle = new HandleSource(host.B);
                 int[] images = null;
 
-                DialogDriver.Show(Dialog(host), d =>
+                DialogDriver.Show(host.Dialog(), d =>
                 {
                     images = new[] { d.Select("A").ImageIndex, d.Select("B", "WithIcon").ImageIndex, d.Select("B", "WithHandle").ImageIndex };
                     d.Click("buttonCancel");

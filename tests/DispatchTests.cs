@@ -12,17 +12,12 @@ namespace torneTec.Common.Automation.Events.Tests
             return string.Format(CountUp, name, step);
         }
 
-        private static string Source(string key, params string[] events)
-        {
-            return "<source key=\"" + key + "\">" + string.Concat(events) + "</source>";
-        }
-
         [Fact]
         public void ARaisedEventRunsItsHandler()
         {
             using (TestHost host = new TestHost())
             {
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), TestHost.Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
                 Payload payload = new Payload();
 
                 host.C.RaiseChanged(payload);
@@ -38,14 +33,14 @@ namespace torneTec.Common.Automation.Events.Tests
             using (TestHost host = new TestHost())
             {
                 host.Load(TestHost.EventsFile(Handler("On_Root_Changed", 1),
-                    Source("", known, TestHost.Event("Missing", "f")) + Source("9", TestHost.Event("Changed", "g"))));
+                    TestHost.Source("", known, TestHost.Event("Missing", "f")) + TestHost.Source("9", TestHost.Event("Changed", "g"))));
 
                 string messages = TestHost.Messages(() => host.Manager.CreateConnections(TestHost.ContextName));
 
                 Assert.Contains("Warning UnknownEvent ", messages);
                 Assert.Contains("Warning UnknownEventSourceKey ", messages);
                 Assert.True(host.Manager.IsContextModified(TestHost.ContextName));
-                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Changed", 1), Source("", known)), host.Save());
+                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Changed", 1), TestHost.Source("", known)), host.Save());
             }
         }
 
@@ -56,8 +51,8 @@ namespace torneTec.Common.Automation.Events.Tests
             {
                 host.Manager.CreateContext("other", null, host.Root);
                 host.Connect(TestHost.EventsFile(Handler("On_Root_Changed", 1) + Handler("On_Root_A_Changed", 100),
-                    Source("", TestHost.Event("Changed", "On_Root_Changed")) + Source("1", TestHost.Event("Changed", "On_Root_A_Changed", false))));
-                host.Load(TestHost.EventsFile(Handler("On_Root_Changed", 10), Source("", TestHost.Event("Changed", "On_Root_Changed"))).Replace("\"ctx\"", "\"other\""), "other");
+                    TestHost.Source("", TestHost.Event("Changed", "On_Root_Changed")) + TestHost.Source("1", TestHost.Event("Changed", "On_Root_A_Changed", false))));
+                host.Load(TestHost.EventsFile(Handler("On_Root_Changed", 10), TestHost.Source("", TestHost.Event("Changed", "On_Root_Changed"))).Replace("\"ctx\"", "\"other\""), "other");
                 host.Manager.CreateConnections("other");
                 Payload payload = new Payload();
 
@@ -74,7 +69,7 @@ namespace torneTec.Common.Automation.Events.Tests
             using (TestHost host = new TestHost())
             {
                 host.Connect(TestHost.EventsFile("def On_Root_Changed(payload):\n    payload.Count = payload.Count + 1\n    raise ValueError('broken')\n",
-                    Source("", TestHost.Event("Changed", "On_Root_Changed"))));
+                    TestHost.Source("", TestHost.Event("Changed", "On_Root_Changed"))));
                 Payload payload = new Payload();
 
                 string messages = TestHost.Messages(() =>
@@ -98,7 +93,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), TestHost.Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
                 Payload payload = new Payload();
 
                 host.A.Callbacks.EventSourceClosing();
@@ -117,7 +112,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), TestHost.Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
 
                 host.C.Callbacks.EventSourceDeleting();
 
@@ -131,7 +126,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_Changed", 1), Source("1", TestHost.Event("Changed", "On_Root_A_Changed"))));
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_Changed", 1), TestHost.Source("1", TestHost.Event("Changed", "On_Root_A_Changed"))));
                 Payload payload = new Payload();
 
                 host.A.Name = "Alpha";
@@ -139,7 +134,7 @@ namespace torneTec.Common.Automation.Events.Tests
 
                 Assert.True(host.Manager.IsContextModified(TestHost.ContextName));
                 Assert.Equal(1, payload.Count);
-                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Alpha_Changed", 1), Source("1", TestHost.Event("Changed", "On_Root_Alpha_Changed"))), host.Save());
+                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Alpha_Changed", 1), TestHost.Source("1", TestHost.Event("Changed", "On_Root_Alpha_Changed"))), host.Save());
             }
         }
     }

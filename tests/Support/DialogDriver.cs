@@ -38,9 +38,16 @@ namespace torneTec.Common.Automation.Events.Tests
         }
 
         /// <summary>
-        /// Shows the dialog and runs the steps in it; returns what ShowDialog returned.
+        /// Shows the dialog on the UI thread and runs the steps in it; returns what ShowDialog returned.
         /// </summary>
         public static bool Show(EventsDialog dialog, params Action<DialogDriver>[] steps)
+        {
+            bool result = false;
+            UiThread.Run(() => result = ShowHere(dialog, steps));
+            return result;
+        }
+
+        private static bool ShowHere(EventsDialog dialog, Action<DialogDriver>[] steps)
         {
             DialogDriver driver = null;
             Exception failure = null;
@@ -64,8 +71,8 @@ namespace torneTec.Common.Automation.Events.Tests
                 };
                 timer.Tick += delegate
                 {
-                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "EventsDialogForm");
-                    if (busy || form == null || !form.Visible)
+                    Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "EventsDialogForm" && f.Visible);
+                    if (busy || form == null)
                     {
                         return;
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using torneTec.Common.Automation.Events.Dialog;
 using torneTec.Common.Automation.Events.Manager;
 using torneTec.Common.IO;
 using torneTec.PythonServices;
@@ -49,6 +50,11 @@ namespace torneTec.Common.Automation.Events.Tests
             return "<event name=\"" + name + "\" function=\"" + function + "\" nofunction=\"0\" enabled=\"" + (enabled ? "1" : "0") + "\" />";
         }
 
+        public static string Source(string key, params string[] events)
+        {
+            return "<source key=\"" + key + "\">" + string.Concat(events) + "</source>";
+        }
+
         public void Load(string xml, string contextName = ContextName)
         {
             Manager.LoadContext(contextName, new ManagedIStream(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
@@ -61,6 +67,25 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             Load(xml);
             Manager.CreateConnections(ContextName);
+        }
+
+        /// <summary>
+        /// Loads the file (or an empty context) and connects it, then makes the Events dialog on the manager.
+        /// </summary>
+        public EventsDialog Dialog(string file = null)
+        {
+            if (file == null)
+            {
+                Manager.LoadContext(ContextName, null);
+            }
+            else
+            {
+                Load(file);
+            }
+            Manager.CreateConnections(ContextName);
+            EventsDialog dialog = new EventsDialog();
+            dialog.SetEventManager(Manager);
+            return dialog;
         }
 
         public string Save()
