@@ -24,12 +24,7 @@ namespace torneTec.Common.Automation.Events.Tests
 
         private static int Image(DialogDriver d, params string[] path)
         {
-            TreeNode node = d.Tree.Nodes[0];
-            foreach (string text in path)
-            {
-                node = node.Nodes.Cast<TreeNode>().First(n => n.Text == text);
-            }
-            return node.ImageIndex;
+            return d.Node(path).ImageIndex;
         }
 
         private static string Selected(DialogDriver d)

@@ -165,15 +165,24 @@ namespace torneTec.Common.Automation.Events.Tests
         }
 
         /// <summary>
-        /// Selects the node at the path of node texts below the root node.
+        /// The node at the path of node texts below the root node.
         /// </summary>
-        public TreeNode Select(params string[] path)
+        public TreeNode Node(params string[] path)
         {
             TreeNode node = Tree.Nodes[0];
             foreach (string text in path)
             {
                 node = node.Nodes.Cast<TreeNode>().First(n => n.Text == text);
             }
+            return node;
+        }
+
+        /// <summary>
+        /// Selects the node at the path of node texts below the root node.
+        /// </summary>
+        public TreeNode Select(params string[] path)
+        {
+            TreeNode node = Node(path);
             Tree.SelectedNode = node;
             return node;
         }

@@ -43,7 +43,6 @@ namespace AxdSPACE.CmnDSEditorControlAutomationLib3
         private int selectionLength;
         private string lineBreak = "\r\n";
         private bool updating;
-        private string savedText = string.Empty;
 
         /// <summary>
         /// Creates an empty editor.
@@ -238,14 +237,6 @@ namespace AxdSPACE.CmnDSEditorControlAutomationLib3
         }
 
         /// <summary>
-        /// True while the text is the one marked by SetSavePoint.
-        /// </summary>
-        internal bool IsAtSavePoint
-        {
-            get { return text == savedText; }
-        }
-
-        /// <summary>
         /// The text between two offsets, with the editor's line breaks.
         /// </summary>
         internal string GetRange(int start, int end)
@@ -362,11 +353,6 @@ namespace AxdSPACE.CmnDSEditorControlAutomationLib3
             undoStack.Clear();
             redoStack.Clear();
             RaiseCommandStateChanged();
-        }
-
-        internal void SetSavePoint()
-        {
-            savedText = text;
         }
 
         #endregion

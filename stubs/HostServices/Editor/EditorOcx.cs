@@ -54,11 +54,10 @@ namespace torneTec.CmnDSEditorControlInternalLib3
         }
 
         /// <summary>
-        /// Marks the current text as saved.
+        /// Marks the current text as saved; nothing reads the save point, so nothing is kept.
         /// </summary>
         public void SetSavePoint()
         {
-            editor.SetSavePoint();
         }
 
         /// <summary>
