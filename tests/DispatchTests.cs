@@ -93,7 +93,8 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), TestHost.Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_C_Changed", 1), TestHost.Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"),
+                    TestHost.Event("ValueSet", "On_Root_A_C_ValueSet", false))));
                 Payload payload = new Payload();
 
                 host.A.Callbacks.EventSourceClosing();
@@ -104,6 +105,8 @@ namespace torneTec.Common.Automation.Events.Tests
                 host.Manager.EventSourceAdded(host.C);
                 host.C.RaiseChanged(payload);
                 Assert.Equal(1, payload.Count);
+                // The disabled event stays unadvised.
+                Assert.False(host.C.HasValueSetHandlers);
             }
         }
 
@@ -126,7 +129,9 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_Changed", 1), TestHost.Source("1", TestHost.Event("Changed", "On_Root_A_Changed"))));
+                // A longer identifier that holds the handler's name keeps its name.
+                string total = "On_Root_A_Changed_total = 0\n";
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_Changed", 1) + total, TestHost.Source("1", TestHost.Event("Changed", "On_Root_A_Changed"))));
                 Payload payload = new Payload();
 
                 host.A.Name = "Alpha";
@@ -134,7 +139,7 @@ namespace torneTec.Common.Automation.Events.Tests
 
                 Assert.True(host.Manager.IsContextModified(TestHost.ContextName));
                 Assert.Equal(1, payload.Count);
-                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Alpha_Changed", 1), TestHost.Source("1", TestHost.Event("Changed", "On_Root_Alpha_Changed"))), host.Save());
+                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Alpha_Changed", 1) + total, TestHost.Source("1", TestHost.Event("Changed", "On_Root_Alpha_Changed"))), host.Save());
             }
         }
     }

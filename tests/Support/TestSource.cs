@@ -64,6 +64,11 @@ namespace torneTec.Common.Automation.Events.Tests
             get { return Changed != null || ValueSet != null; }
         }
 
+        public bool HasValueSetHandlers
+        {
+            get { return ValueSet != null; }
+        }
+
         /// <summary>
         /// The thread that last read the name.
         /// </summary>

@@ -27,7 +27,7 @@ namespace torneTec.Common.Automation.Events.Com
     internal const int DISP_E_PARAMNOTOPTIONAL = unchecked((int)0x8002000f);
     internal const int E_NOINTERFACE = unchecked((int)0x80004002);
     internal const int E_FAIL = unchecked((int)0x80004005);
-    internal const int E_NOTIMPL = unchecked((int)0x80000001);
+    internal const int E_NOTIMPL = unchecked((int)0x80004001);
     internal const int TYPE_E_LIBNOTREGISTERED = unchecked((int)0x8002801d);
     internal const int RPC_E_DISCONNECTED = unchecked((int)0x80010108);
     internal const int CLASS_E_NOTLICENSED = unchecked((int)0x80040112);

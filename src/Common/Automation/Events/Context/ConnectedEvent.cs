@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace torneTec.Common.Automation.Events.Context
@@ -156,9 +157,8 @@ namespace torneTec.Common.Automation.Events.Context
     internal string OnEventSourceNameChanged(string code)
     {
       string newFunctionName = EncodeFunctionName(owner.EventHandlerBaseName + EventName);
-      // Plain text replace: every occurrence of the old name in the code is changed, including
-      // inside longer identifiers or strings.
-      code = code.Replace(FunctionName, newFunctionName);
+      // Only whole words are replaced, so longer identifiers that contain the old name stay.
+      code = Regex.Replace(code, @"\b" + Regex.Escape(FunctionName) + @"\b", newFunctionName);
       this.functionName = newFunctionName;
       return code;
     }

@@ -381,7 +381,7 @@ namespace torneTec.Common.Automation.Events.Context
           }
           foreach (int eventSourceId in sinksToBeDisconnected)
           {
-            connectedChildSinks[eventSourceId].CloseEventSource();
+            connectedChildSinks[eventSourceId].Close();
             connectedChildSinks.Remove(eventSourceId);
           }
           // Check new sinks
@@ -677,11 +677,12 @@ namespace torneTec.Common.Automation.Events.Context
     {
       if (IsEventSourceClosed)
       {
-        // Events are re-advised regardless of their Enabled flag.
+        // Only enabled events are advised again, as in CreateConnections.
         this.eventSink = GetEventSink(newEventSource);
         this.isEventSourceDeleted = false;
-        foreach (string eventName in connectedEvents.Keys)
-          AdviseEvent(eventName);
+        foreach (KeyValuePair<string, ConnectedEvent> pair in connectedEvents)
+          if (pair.Value.Enabled)
+            AdviseEvent(pair.Key);
       }
     }
 

@@ -686,8 +686,8 @@ namespace torneTec.Common.Automation.Events.Context
         /// <param name="newEventSource">The object that has been added</param>
         internal void OnEventSourceAdded(IEventSourceInformation newEventSource)
         {
-            // The new object's own key is used to find its parent sink; this relies on the key
-            // passed in pointing to the parent node.
+            // The new object's own key finds the sink kept for it while it was closed or not yet
+            // there; that sink then advises its events again.
             int[] parentKey = newEventSource.UniqueKey;
             ConnectedEventSink parentEventSink = GetEventSinkByKey(parentKey);
             if (parentEventSink != null)

@@ -189,6 +189,11 @@ namespace torneTec.Common.Automation.Events.Dialog
                 {
                     contextContainer.Dispose();
                 }
+                if (null != components)
+                {
+                    components.Dispose();
+                }
+                treeViewImageList.Dispose();
             }
 
             base.Dispose(disposing);
@@ -674,8 +679,10 @@ namespace torneTec.Common.Automation.Events.Dialog
             {
                 Graphics graphics = paintEventArgs.Graphics;
                 // A pen width of 0 draws a one-pixel line.
-                Pen pen = new Pen(SystemColors.ControlDark, 0);
-                graphics.DrawRectangle(pen, 0, 0, (splitterPanel.Width - 1), (splitterPanel.Height - 1));
+                using (Pen pen = new Pen(SystemColors.ControlDark, 0))
+                {
+                    graphics.DrawRectangle(pen, 0, 0, (splitterPanel.Width - 1), (splitterPanel.Height - 1));
+                }
             }
         }
         #endregion / event handlers for window controls /

@@ -58,7 +58,16 @@ namespace torneTec.Common.Automation.Events.Sink
                 // The names are loaded before advising, so InvokeMember never runs while
                 // memberNames is null.
                 memberNames = EventInfoProvider.GetComEventMemberNames(EventSource);
-                EventInfoProvider.AdviseComEvents(EventSource, this, out cookie);
+                try
+                {
+                    EventInfoProvider.AdviseComEvents(EventSource, this, out cookie);
+                }
+                catch
+                {
+                    // Not advised: the next added event tries again, and UnadviseMe issues no unadvise.
+                    memberNames = null;
+                    throw;
+                }
             }
         }
 
