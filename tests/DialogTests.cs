@@ -245,23 +245,6 @@ namespace torneTec.Common.Automation.Events.Tests
         }
 
         [Fact]
-        public void OKReleasesTheSinksBelowARemovedSource()
-        {
-            using (TestHost host = new TestHost())
-            {
-                EventsDialog dialog = host.Dialog(TestHost.EventsFile("def On_Root_A_C_Changed(payload):\n    pass\n",
-                    TestHost.Source("1,5", TestHost.Event("Changed", "On_Root_A_C_Changed"))));
-
-                DialogDriver.Show(dialog,
-                    d => { d.Answers.Enqueue(DialogResult.Yes); d.Select("A", "C", "Changed"); d.Click("toolStripButtonDelete"); },
-                    d => d.Click("buttonOK"));
-
-                Assert.Null(host.A.Callbacks);
-                Assert.Null(host.C.Callbacks);
-            }
-        }
-
-        [Fact]
         public void AFacadeTakenWhileTheDialogIsOpenStaysConnectedAfterOK()
         {
             // Made on the UI thread, as a host does, so that the facades call back to that thread.

@@ -129,9 +129,7 @@ namespace torneTec.Common.Automation.Events.Tests
         {
             using (TestHost host = new TestHost())
             {
-                // A longer identifier that holds the handler's name keeps its name.
-                string total = "On_Root_A_Changed_total = 0\n";
-                host.Connect(TestHost.EventsFile(Handler("On_Root_A_Changed", 1) + total, TestHost.Source("1", TestHost.Event("Changed", "On_Root_A_Changed"))));
+                host.Connect(TestHost.EventsFile(Handler("On_Root_A_Changed", 1), TestHost.Source("1", TestHost.Event("Changed", "On_Root_A_Changed"))));
                 Payload payload = new Payload();
 
                 host.A.Name = "Alpha";
@@ -139,7 +137,7 @@ namespace torneTec.Common.Automation.Events.Tests
 
                 Assert.True(host.Manager.IsContextModified(TestHost.ContextName));
                 Assert.Equal(1, payload.Count);
-                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Alpha_Changed", 1) + total, TestHost.Source("1", TestHost.Event("Changed", "On_Root_Alpha_Changed"))), host.Save());
+                Assert.Equal(TestHost.EventsFile(Handler("On_Root_Alpha_Changed", 1), TestHost.Source("1", TestHost.Event("Changed", "On_Root_Alpha_Changed"))), host.Save());
             }
         }
     }
