@@ -85,7 +85,7 @@ namespace torneTec.Common.Automation.Events.Automation
     /// <summary>
     /// Retrieves the child nodes information from the underlying <see cref="EventSink"/> object.
     /// </summary>
-    /// <seea cref="EventSink.EventSource"/>
+    /// <see cref="EventSink.EventSource"/>
     protected IEventSourceInformations EventSourceChildren
     {
       get
@@ -210,7 +210,7 @@ namespace torneTec.Common.Automation.Events.Automation
       bool result = false;
       if (StaInvoker.InvokeRequired)
       {
-        STAInvoker.STACallWrapper<bool, String> wrapper = delegate(String namex) { return this.Contains(namex); };
+        STAInvoker.STACallWrapper<bool, String> wrapper = delegate(String eventName) { return this.Contains(eventName); };
         result = StaInvoker.Call<bool, String>(wrapper, name);
       }
       else
@@ -288,7 +288,7 @@ namespace torneTec.Common.Automation.Events.Automation
       EventManagement.IEmEvent emEvent = null;
       if (StaInvoker.InvokeRequired)
       {
-        STAInvoker.STACallWrapper<EventManagement.IEmEvent, Object> wrapper = delegate(Object indexx) { return this.Item(indexx); };
+        STAInvoker.STACallWrapper<EventManagement.IEmEvent, Object> wrapper = delegate(Object eventIndex) { return this.Item(eventIndex); };
         emEvent = StaInvoker.Call<EventManagement.IEmEvent, Object>(wrapper, index);
       }
       else
@@ -324,10 +324,10 @@ namespace torneTec.Common.Automation.Events.Automation
             {
               //  index is the name to be searched for
               string indexName = (string)index;
-              EventAutomation theValue;
-              if (!events.TryGetValue(indexName, out theValue))
+              EventAutomation namedEvent;
+              if (!events.TryGetValue(indexName, out namedEvent))
                 throw new ArgumentOutOfRangeException();
-              emEvent = theValue;
+              emEvent = namedEvent;
             }
             catch (InvalidCastException)
             {

@@ -159,7 +159,7 @@ namespace torneTec.Common.Automation.Events.Automation
             // in-analysis and in-simulation flag must be there while managing state objects, etc.
             using (AutomationFlag autoFlag = new AutomationFlag(true))
             {
-                IEventSourceInformation state = null;
+                IEventSourceInformation eventSource = null;
                 IEventSourceInformations children = EventSourceChildren;
                 try
                 {
@@ -172,7 +172,7 @@ namespace torneTec.Common.Automation.Events.Automation
                     {
                         throw new System.IndexOutOfRangeException();
                     }
-                    state = children.Item(encodedIndex);
+                    eventSource = children.Item(encodedIndex);
                 }
                 catch (System.InvalidCastException)
                 {
@@ -187,12 +187,12 @@ namespace torneTec.Common.Automation.Events.Automation
                             {
                                 if (info.Name == encodedIndex)
                                 {
-                                    state = info;
+                                    eventSource = info;
                                     break;
                                 }
                             }
                         }
-                        if (state == null)
+                        if (eventSource == null)
                         {
                             // An unknown name gives ArgumentOutOfRangeException, while an unknown
                             // position gives IndexOutOfRangeException.
@@ -207,7 +207,7 @@ namespace torneTec.Common.Automation.Events.Automation
                     }
                 }
 
-                return EventSink.EventContext.GetEventSourceAutomationFacade(state);
+                return EventSink.EventContext.GetEventSourceAutomationFacade(eventSource);
             }
         }
 

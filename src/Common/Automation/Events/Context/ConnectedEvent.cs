@@ -213,7 +213,7 @@ namespace torneTec.Common.Automation.Events.Context
           string helpText = string.Empty;
           // With no parameters, the signature stays empty and the docstring shows "None".
           string parameterNames = "None";
-          string paramNames = string.Empty;
+          string signature = string.Empty;
           IEventInfo eventInfo = this.owner.EventInfoProvider.GetEvent(this.owner.EventSource, this.eventName);
           if (eventInfo != null)
           {
@@ -221,15 +221,15 @@ namespace torneTec.Common.Automation.Events.Context
              string[] names = eventInfo.ParameterNames;
             if (names != null && names.Length > 0)
             {
-              paramNames = string.Join(", ", names);
-              parameterNames = paramNames;
+              signature = string.Join(", ", names);
+              parameterNames = signature;
             }
           }
 
           // Produces a Python 2 stub: {0} is the function name, {1} the signature, {2} the
           // parameters shown in the docstring and {3} the help text.
           string codeFormat = "def {0}({1}):\r\n    \"\"\"\r\n    Syntax : {0}\r\n    Purpose: {3}\r\n    Parameters: {2}\r\n    \"\"\"\r\n    print \"{0} \"\r\n";
-          code = string.Format(codeFormat, FunctionName, paramNames, parameterNames, helpText);
+          code = string.Format(codeFormat, FunctionName, signature, parameterNames, helpText);
         }
         return code;
       } // get

@@ -484,8 +484,8 @@ namespace torneTec.Common.Automation.Events.Context
               bool functionNotFound = ParseBooleanAttribute(theFunctionNotFoundString, false);
               bool theEnabled = ParseBooleanAttribute(theEnabledString, true);
 
-              ConnectedEvent conectedEvent = new ConnectedEvent(this, theName, theFunctionName, functionNotFound, theEnabled); 
-              connectedEvents.Add(theName, conectedEvent);
+              ConnectedEvent connectedEvent = new ConnectedEvent(this, theName, theFunctionName, functionNotFound, theEnabled); 
+              connectedEvents.Add(theName, connectedEvent);
             }
             catch (Exception error)
             {

@@ -688,11 +688,11 @@ namespace torneTec.Common.Automation.Events.Context
         {
             // The new object's own key finds the sink kept for it while it was closed or not yet
             // there; that sink then advises its events again.
-            int[] parentKey = newEventSource.UniqueKey;
-            ConnectedEventSink parentEventSink = GetEventSinkByKey(parentKey);
-            if (parentEventSink != null)
+            int[] uniqueKey = newEventSource.UniqueKey;
+            ConnectedEventSink eventSink = GetEventSinkByKey(uniqueKey);
+            if (eventSink != null)
             {
-                parentEventSink.OnEventSourceAdded(newEventSource);
+                eventSink.OnEventSourceAdded(newEventSource);
             }
         }
 

@@ -95,21 +95,21 @@ namespace torneTec.Common.Automation.Events.Dialog
             catch (global::torneTec.Common.Automation.Events.Com.TypeInfoException ex)
             {
                 torneTec.Common.MessageHandler.IMessage parentMessage = this.eventManager.MessageHandler.SubmitMessage(new CannotShowEventsDialog());
-                torneTec.Common.MessageHandler.IMessage message1 = this.eventManager.MessageHandler.SubmitMessage(new NoTypeInfo(ex.EventIID.ToString()), parentMessage);
+                torneTec.Common.MessageHandler.IMessage detailMessage = this.eventManager.MessageHandler.SubmitMessage(new NoTypeInfo(ex.EventIID.ToString()), parentMessage);
 
                 if (ex.InnerException != null)
                 {
                     this.eventManager.MessageHandler.SubmitMessage(new InternalError(ex.InnerException.Message), parentMessage);
                 }
 
-                this.eventManager.MessageHandler.DisplayMessages(parentMessage, message1, torneTec.Common.Automation.Events.Properties.Resources.MessageBoxTitle);
+                this.eventManager.MessageHandler.DisplayMessages(parentMessage, detailMessage, torneTec.Common.Automation.Events.Properties.Resources.MessageBoxTitle);
                 throw;
             }
             catch (Exception ex)
             {
                 torneTec.Common.MessageHandler.IMessage parentMessage = this.eventManager.MessageHandler.SubmitMessage(new CannotShowEventsDialog());
-                torneTec.Common.MessageHandler.IMessage message1 = this.eventManager.MessageHandler.SubmitMessage(new InternalError(ex.Message), parentMessage);
-                this.eventManager.MessageHandler.DisplayMessages(parentMessage, message1, torneTec.Common.Automation.Events.Properties.Resources.MessageBoxTitle);
+                torneTec.Common.MessageHandler.IMessage detailMessage = this.eventManager.MessageHandler.SubmitMessage(new InternalError(ex.Message), parentMessage);
+                this.eventManager.MessageHandler.DisplayMessages(parentMessage, detailMessage, torneTec.Common.Automation.Events.Properties.Resources.MessageBoxTitle);
                 throw;
             }
 

@@ -697,8 +697,8 @@ namespace torneTec.Common.Automation.Events.Dialog
         {
             if (DialogResult.OK == DialogResult)
             {
-                bool syntaxCheckoutResult = this.CheckSyntaxInAllContexts();
-                if (syntaxCheckoutResult)
+                bool syntaxCheckResult = this.CheckSyntaxInAllContexts();
+                if (syntaxCheckResult)
                 {
                     foreach (ContextContainer contextContainer in contextContainers)
                     {
@@ -973,8 +973,8 @@ namespace torneTec.Common.Automation.Events.Dialog
 
         private void toolStripButtonCheckSyntax_Click(object sender, EventArgs e)
         {
-            bool syntaxCheckoutResult = CheckSyntaxInAllContexts();
-            if(syntaxCheckoutResult)
+            bool syntaxCheckResult = CheckSyntaxInAllContexts();
+            if(syntaxCheckResult)
             {
                 richTextBoxInfo.Text = Resources.SyntaxCheckOkInfo;
                 richTextBoxInfo.ForeColor = Color.Green;
@@ -1041,10 +1041,10 @@ namespace torneTec.Common.Automation.Events.Dialog
             AxEditorControl editor = GetActiveEditor();
             if(null != editor)
             {
-                var internalOnly = (editor.GetOcx() as IPiEditorControlInternal);
-                if(null != internalOnly)
+                var internalEditor = editor.GetOcx() as IPiEditorControlInternal;
+                if(null != internalEditor)
                 {
-                    var commandHandler = (internalOnly as IPiEditorControlCommandHandler);
+                    var commandHandler = internalEditor as IPiEditorControlCommandHandler;
                     if(null != commandHandler)
                     {
                         commandHandler.Undo();
@@ -1058,10 +1058,10 @@ namespace torneTec.Common.Automation.Events.Dialog
             AxEditorControl editor = GetActiveEditor();
             if (null != editor)
             {
-                var internalOnly = (editor.GetOcx() as IPiEditorControlInternal);
-                if (null != internalOnly)
+                var internalEditor = editor.GetOcx() as IPiEditorControlInternal;
+                if (null != internalEditor)
                 {
-                    var commandHandler = (internalOnly as IPiEditorControlCommandHandler);
+                    var commandHandler = internalEditor as IPiEditorControlCommandHandler;
                     if (null != commandHandler)
                     {
                         commandHandler.Redo();
@@ -1245,13 +1245,13 @@ namespace torneTec.Common.Automation.Events.Dialog
             {
                 foreach (IEventInfo evt in events)
                 {
-                    var node1 = new TreeNode(evt.Name);
-                    node1.ContextMenuStrip = contextMenuEvents;
+                    var eventNode = new TreeNode(evt.Name);
+                    eventNode.ContextMenuStrip = contextMenuEvents;
 
                     IEventConnection connection = configuration.Find(eventSource, evt.Name);
-                    node1.Tag = connection;
-                    node.Nodes.Add(node1);
-                    UpdateEventNodeIcon(node1);
+                    eventNode.Tag = connection;
+                    node.Nodes.Add(eventNode);
+                    UpdateEventNodeIcon(eventNode);
                 }
             }
         }
@@ -1298,10 +1298,10 @@ namespace torneTec.Common.Automation.Events.Dialog
             AxEditorControl currentEditor = GetActiveEditor();
             if(null != currentEditor)
             {
-                var internalOnly = (currentEditor.GetOcx() as IPiEditorControlInternal);
-                if (null != internalOnly)
+                var internalEditor = currentEditor.GetOcx() as IPiEditorControlInternal;
+                if (null != internalEditor)
                 {
-                    var commandHandler = (internalOnly as IPiEditorControlCommandHandler);
+                    var commandHandler = internalEditor as IPiEditorControlCommandHandler;
                     if (null != commandHandler)
                     {
                         toolStripButtonUndo.Enabled = commandHandler.CanUndo();
@@ -1564,7 +1564,6 @@ namespace torneTec.Common.Automation.Events.Dialog
                                 if ((FunctionBrowserInformationType.PiFunctionBrowserInformationTypeMethod == type) 
                                   ||(FunctionBrowserInformationType.PiFunctionBrowserInformationTypeFunction == type))
                                 {
-                                    string name = functionInfo.Name;
                                     functionObjects.Add(functionInfo);
                                 }
                             }
@@ -1640,7 +1639,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                         }
                         catch (Exception exception)
                         {
-                            richTextBoxInfo.Text = String.Format(Resources.CannotConnectEventSource);
+                            richTextBoxInfo.Text = Resources.CannotConnectEventSource;
                             richTextBoxInfo.ForeColor = Color.Red;
                             messageHandler.SubmitAndForgetMessage(new CannotConnectEvent(exception.Message), null);
                         }
@@ -1678,19 +1677,19 @@ namespace torneTec.Common.Automation.Events.Dialog
         /// </summary>
         private bool TryDeleteFunction(string sourceCode, string functionName, out string modifiedCode)
         {
-            bool sucessfullyDeleted = false;
+            bool successfullyDeleted = false;
             modifiedCode = sourceCode;
             try
             {
                 // Passing null as the body deletes the function.
                 codeServices.DefineFunction(sourceCode, functionName, null, out modifiedCode);
-                sucessfullyDeleted = true;
+                successfullyDeleted = true;
             }
             catch (System.Runtime.InteropServices.COMException)
             {
                 MessageBox.Show(this, Resources.FunctionNotFoundBecauseOfSyntaxError, Resources.EventsDialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            return sucessfullyDeleted;
+            return successfullyDeleted;
         }
 
         private bool GoToFunctionInsertionPoint(AxEditorControl currentEditor, string functionName)
@@ -1859,7 +1858,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                         }
                         catch (Exception exception)
                         {
-                            richTextBoxInfo.Text = String.Format(Resources.CannotConnectEventSource);
+                            richTextBoxInfo.Text = Resources.CannotConnectEventSource;
                             richTextBoxInfo.ForeColor = Color.Red;
                             messageHandler.SubmitAndForgetMessage(new CannotConnectEvent(exception.Message), null);
                         }
@@ -1935,18 +1934,18 @@ namespace torneTec.Common.Automation.Events.Dialog
         /// </summary>
         private bool CheckSyntaxInAllContexts()
         {
-            bool syntaxCheckoutResult = false;
+            bool syntaxCheckResult = false;
             foreach(ContextContainer contextContainer in contextContainers)
             {
                 AxEditorControl editor = contextContainer.Editor;
-                var internalOnly = (editor.GetOcx() as IPiEditorControlInternal);
-                if (null != internalOnly)
+                var internalEditor = editor.GetOcx() as IPiEditorControlInternal;
+                if (null != internalEditor)
                 {
                     string message;
                     int row;
                     int column;
-                    syntaxCheckoutResult = internalOnly.SilentCheckSyntax(out message, out row, out column);
-                    if (!syntaxCheckoutResult)
+                    syntaxCheckResult = internalEditor.SilentCheckSyntax(out message, out row, out column);
+                    if (!syntaxCheckResult)
                     {
                         tabControlEvents.SelectTab(contextContainer.EventContext.Name);
                         richTextBoxInfo.Text = String.Format(Resources.SyntaxErrorInfo, message, row, column);
@@ -1956,7 +1955,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                     }
                 }
             }
-            return syntaxCheckoutResult;
+            return syntaxCheckResult;
         }
 
         /// <summary>
@@ -2291,8 +2290,8 @@ namespace torneTec.Common.Automation.Events.Dialog
                         handled = true;
                         break;
                     case Keys.Control | Keys.K:
-                        bool syntaxCheckoutResult = CheckSyntaxInAllContexts();
-                        if (syntaxCheckoutResult)
+                        bool syntaxCheckResult = CheckSyntaxInAllContexts();
+                        if (syntaxCheckResult)
                         {
                             richTextBoxInfo.Text = Resources.SyntaxCheckOkInfo;
                             richTextBoxInfo.ForeColor = Color.Green;

@@ -189,9 +189,9 @@ namespace torneTec.Common.Automation.Events.Manager
             }
             else
             {
-                byte[] od = new byte[count];
-                stream.Read(od, count, pcbread);
-                od.CopyTo(buffer, offset);
+                byte[] slice = new byte[count];
+                stream.Read(slice, count, pcbread);
+                slice.CopyTo(buffer, offset);
             }
             return bytesRead;
         }
@@ -226,9 +226,9 @@ namespace torneTec.Common.Automation.Events.Manager
                 {
                     // IStream.Write also has no offset parameter, so the slice is copied to the
                     // front of a new array first.
-                    byte[] od = new byte[count];
-                    Array.Copy(buffer, offset, od, 0, count);
-                    stream.Write(od, count, IntPtr.Zero);
+                    byte[] slice = new byte[count];
+                    Array.Copy(buffer, offset, slice, 0, count);
+                    stream.Write(slice, count, IntPtr.Zero);
                 }
             }
         }

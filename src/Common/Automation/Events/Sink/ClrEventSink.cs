@@ -84,11 +84,11 @@ namespace torneTec.Common.Automation.Events.Sink
       // IL argument i + 1; a two-parameter handler gets three arguments.
       Type[] delegateMethodParams = new Type[delegateParams.Length + 1];
       delegateMethodParams[0] = typeof(ClrEventSink);
-      for (int parameterCount = 0; parameterCount < delegateParams.Length;
-              parameterCount++)
+      for (int parameterIndex = 0; parameterIndex < delegateParams.Length;
+              parameterIndex++)
       {
-        delegateMethodParams[parameterCount + 1] =
-                    delegateParams[parameterCount].ParameterType;
+        delegateMethodParams[parameterIndex + 1] =
+                    delegateParams[parameterIndex].ParameterType;
       }
 
       // Owner type ClrEventSink lets the dynamic method call the sink's members.
@@ -120,18 +120,18 @@ namespace torneTec.Common.Automation.Events.Sink
         ilGenerator.Emit(OpCodes.Ldc_I4, delegateParams.Length);
         ilGenerator.Emit(OpCodes.Newarr, typeof(object));
         ilGenerator.Emit(OpCodes.Stloc_0);
-        for (int parameterCount = 0; parameterCount < delegateParams.Length; parameterCount++)
+        for (int parameterIndex = 0; parameterIndex < delegateParams.Length; parameterIndex++)
         {
           // put the args into the array
           ilGenerator.Emit(OpCodes.Ldloc_0);
-          ilGenerator.Emit(OpCodes.Ldc_I4, parameterCount);
+          ilGenerator.Emit(OpCodes.Ldc_I4, parameterIndex);
           // Value types are boxed because the array holds object; reference types are stored as
           // they are.
-          ilGenerator.Emit(OpCodes.Ldarg, (parameterCount + 1));
+          ilGenerator.Emit(OpCodes.Ldarg, parameterIndex + 1);
           // value type parameters will be boxed.
-          if (delegateParams[parameterCount].ParameterType.IsValueType)
+          if (delegateParams[parameterIndex].ParameterType.IsValueType)
           {
-            ilGenerator.Emit(OpCodes.Box, delegateParams[parameterCount].ParameterType);
+            ilGenerator.Emit(OpCodes.Box, delegateParams[parameterIndex].ParameterType);
           }
           ilGenerator.Emit(OpCodes.Stelem_Ref);
         }
