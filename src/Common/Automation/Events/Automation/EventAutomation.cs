@@ -1,5 +1,6 @@
 using System;
 using torneTec.Common.Automation.EventManagement;
+using torneTec.Common.Automation.Events.Com;
 using torneTec.Common.Automation.Events.Context;
 using System.Runtime.InteropServices;
 using static torneTec.Common.Automation.STAInvoker;
@@ -31,7 +32,7 @@ namespace torneTec.Common.Automation.Events.Automation
     }
 
     /// <summary>
-    /// Throws a COMException with E_FAIL (-2147467259) when the event is not connected, so Code,
+    /// Throws a COMException with E_FAIL when the event is not connected, so Code,
     /// Enabled, FunctionName and LastError fail on a disconnected event while IsConnected and Name
     /// still answer.
     /// </summary>
@@ -43,7 +44,7 @@ namespace torneTec.Common.Automation.Events.Automation
         ConnectedEvent connectedEvent = EventSink.GetEventConnection(this.name);
         if (connectedEvent == null)
         {
-          throw new System.Runtime.InteropServices.COMException(Resources.NonLocalizable.InternalErrors.EventNotConnected, -2147467259);
+          throw new System.Runtime.InteropServices.COMException(Resources.NonLocalizable.InternalErrors.EventNotConnected, Hresult.E_FAIL);
         }
         return connectedEvent;
       }

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 
 using torneTec.Common.Automation;
+using torneTec.Common.Automation.Events.Com;
 using torneTec.Common.Automation.Events.Context;
 
 namespace torneTec.Common.Automation.Events.Automation
@@ -79,7 +80,7 @@ namespace torneTec.Common.Automation.Events.Automation
       // A null sink means Close has run; a sink whose event source is gone is treated the same
       // way, so the client gets RPC_E_DISCONNECTED instead of a null reference.
       if (eventSink == null || eventSink.IsEventSourceClosed)
-        throw new COMException(Resources.NonLocalizable.InternalErrors.EventSourceGone, unchecked((int)0x80010108));
+        throw new COMException(Resources.NonLocalizable.InternalErrors.EventSourceGone, Hresult.RPC_E_DISCONNECTED);
     }
 
     /// <summary>

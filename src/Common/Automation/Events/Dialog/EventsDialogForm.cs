@@ -821,7 +821,7 @@ namespace torneTec.Common.Automation.Events.Dialog
         }
 
         /// <summary>
-        /// The flag is consumed once per expand. Folder image 0 (closed) switches to 1 (open).
+        /// The flag is consumed once per expand. The closed folder image switches to the open one.
         /// Custom icons have other indices and are left unchanged.
         /// </summary>
         private void treeViewEvents_BeforeExpand(object sender, TreeViewCancelEventArgs e)
@@ -830,18 +830,18 @@ namespace torneTec.Common.Automation.Events.Dialog
             cancelExpand = false;
             if (!e.Cancel)
             {
-                if (0 == e.Node.ImageIndex)
+                if ((int)ImageIndex.ClosedFolder == e.Node.ImageIndex)
                 {
-                    e.Node.ImageIndex = e.Node.SelectedImageIndex = 1;
+                    e.Node.ImageIndex = e.Node.SelectedImageIndex = (int)ImageIndex.OpenFolder;
                 }
             }
         }
 
         private void treeViewEvents_BeforeCollapse(object sender, TreeViewCancelEventArgs e)
         {
-            if (1 == e.Node.ImageIndex)
+            if ((int)ImageIndex.OpenFolder == e.Node.ImageIndex)
             {
-                e.Node.ImageIndex = e.Node.SelectedImageIndex = 0;
+                e.Node.ImageIndex = e.Node.SelectedImageIndex = (int)ImageIndex.ClosedFolder;
             }
         }
 
@@ -1092,8 +1092,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                 treeView.HideSelection = false;
                 // The image list is shared by every tree, so the seven fixed images are added
                 // again once per context. Their order must match the ImageIndex values used by
-                // UpdateEventNodeIcon and by the expand and collapse handlers, which take 0 as
-                // closed folder and 1 as open folder.
+                // UpdateEventNodeIcon and by the expand and collapse handlers.
                 treeViewImageList.ImageSize = new Size(16, 16);
                 treeViewImageList.ColorDepth = ColorDepth.Depth32Bit;
                 treeViewImageList.TransparentColor = Color.Transparent;
@@ -1106,7 +1105,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                 treeViewImageList.Images.Add(Resources.Event_without_function_16);
                 treeView.ImageList = treeViewImageList;
                 // Sets the tree's default image to the open folder.
-                treeView.ImageIndex = treeView.SelectedImageIndex = 1;
+                treeView.ImageIndex = treeView.SelectedImageIndex = (int)ImageIndex.OpenFolder;
                 treeView.NodeMouseDoubleClick += treeViewEvents_NodeMouseDoubleClick;
                 treeView.BeforeSelect += treeViewEvents_BeforeSelect;
                 treeView.KeyDown += treeViewEvents_KeyDown;
@@ -1117,7 +1116,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                 var rootNode = new TreeNode();
                 rootNode.Text = context.RootObject.Name;
                 rootNode.Tag = context.RootObject;
-                rootNode.ImageIndex = rootNode.SelectedImageIndex = 1;
+                rootNode.ImageIndex = rootNode.SelectedImageIndex = (int)ImageIndex.OpenFolder;
                 rootNode.Expand();
                 // Child source nodes are built before the root's own event nodes. Sort then orders
                 // each level of the tree alphabetically by text, so the insertion order does not
@@ -1181,8 +1180,8 @@ namespace torneTec.Common.Automation.Events.Dialog
                 // trailing space, and the saved key must be formatted the same way to match.
                 newNode.Name = GetUniqueKeyAsString(child.UniqueKey);
                 newNode.Tag = child;
-                newNode.ImageIndex = 0;
-                newNode.SelectedImageIndex = 0;
+                newNode.ImageIndex = (int)ImageIndex.ClosedFolder;
+                newNode.SelectedImageIndex = (int)ImageIndex.ClosedFolder;
 
                 // Set new image when node provides an icon
                 var iconProvider = child as IIconProvider;
@@ -1206,7 +1205,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                         {
                             int imageIndex = GetImageIndex(iconHandle);
                             // A negative index means the handle produced no image, so the node
-                            // keeps image 0.
+                            // keeps the closed folder image.
                             if(0 <= imageIndex)
                             {
                                 newNode.ImageIndex = imageIndex;
