@@ -78,15 +78,15 @@ namespace torneTec.Common.Automation.Events.Context
     private static void TestValidEventSourceId(IEventSourceInformation eventSource, int eventSourceId)
     {
       if (eventSource == null)
-        throw new ApplicationException(global::torneTec.Common.Automation.Events.Properties.Resources.NoEventSourceInformation);
+        throw new ApplicationException(Properties.Resources.NoEventSourceInformation);
       // Get teh unique key of the event source. 
       int[] keys = eventSource.UniqueKey;
       // Test if key is valid
       if (keys == null || keys.Length == 0)
-        throw new ApplicationException(global::torneTec.Common.Automation.Events.Properties.Resources.NoEventSourceKey);
+        throw new ApplicationException(Properties.Resources.NoEventSourceKey);
       // Test if this key identifies this event source
       if (eventSourceId != keys[keys.Length - 1])
-        throw new ApplicationException(global::torneTec.Common.Automation.Events.Properties.Resources.InvalidEventSourceKey);
+        throw new ApplicationException(Properties.Resources.InvalidEventSourceKey);
     }
 
     internal bool IsEventSourceClosed
@@ -473,12 +473,12 @@ namespace torneTec.Common.Automation.Events.Context
             {
               string theName = reader.GetAttribute(EventContext.NameAttr);
               if (theName == null)
-                throw new XmlException(global::torneTec.Common.Automation.Events.Properties.Resources.EventsFileErrNoEventName);
+                throw new XmlException(Properties.Resources.EventsFileErrNoEventName);
               if (connectedEvents.ContainsKey(theName))
-                throw new XmlException(global::torneTec.Common.Automation.Events.Properties.Resources.EventsFileErrDuplicateEventName);
+                throw new XmlException(Properties.Resources.EventsFileErrDuplicateEventName);
               string theFunctionName = reader.GetAttribute(EventContext.FunctionAttr);
               if (theFunctionName == null)
-                throw new XmlException(global::torneTec.Common.Automation.Events.Properties.Resources.EventsFileErrNoFunctionName);
+                throw new XmlException(Properties.Resources.EventsFileErrNoFunctionName);
               string theFunctionNotFoundString = reader.GetAttribute(EventContext.NoFunctionAttr);
               string theEnabledString = reader.GetAttribute(EventContext.EnabledAttr);
               bool functionNotFound = ParseBooleanAttribute(theFunctionNotFoundString, false);

@@ -71,13 +71,13 @@ namespace torneTec.Common.Automation.Events.Context
       get { return this.codeServices; }
     }
 
-    #region protected virutal methods template handling
+    #region protected virtual methods template handling
     /// <summary>
     /// get event sink from event context
     /// </summary>
     /// <param name="eventSource">eventSource to get an event sink for</param>
     /// <returns>event sink</returns>
-    protected override torneTec.Common.Automation.Events.Sink.EventSink GetEventSink(IEventSourceInformation eventSource)
+    protected override EventSink GetEventSink(IEventSourceInformation eventSource)
     {
       // Sink lookup and closing go through the context so sinks stay owned by it.
       return this.eventContext.GetEventSink(eventSource);
@@ -87,7 +87,7 @@ namespace torneTec.Common.Automation.Events.Context
     /// close an event source
     /// </summary>
     /// <param name="eventSink">eventSink to close</param>
-    protected override void CloseEventSource(torneTec.Common.Automation.Events.Sink.EventSink eventSink)
+    protected override void CloseEventSource(EventSink eventSink)
     {
       this.eventContext.CloseEventSource(eventSink);
     }

@@ -92,7 +92,7 @@ namespace torneTec.Common.Automation.Events.Dialog
                     }
                 }
             }
-            catch (global::torneTec.Common.Automation.Events.Com.TypeInfoException ex)
+            catch (TypeInfoException ex)
             {
                 torneTec.Common.MessageHandler.IMessage parentMessage = this.eventManager.MessageHandler.SubmitMessage(new CannotShowEventsDialog());
                 torneTec.Common.MessageHandler.IMessage detailMessage = this.eventManager.MessageHandler.SubmitMessage(new NoTypeInfo(ex.EventIID.ToString()), parentMessage);
@@ -102,14 +102,14 @@ namespace torneTec.Common.Automation.Events.Dialog
                     this.eventManager.MessageHandler.SubmitMessage(new InternalError(ex.InnerException.Message), parentMessage);
                 }
 
-                this.eventManager.MessageHandler.DisplayMessages(parentMessage, detailMessage, torneTec.Common.Automation.Events.Properties.Resources.MessageBoxTitle);
+                this.eventManager.MessageHandler.DisplayMessages(parentMessage, detailMessage, Properties.Resources.MessageBoxTitle);
                 throw;
             }
             catch (Exception ex)
             {
                 torneTec.Common.MessageHandler.IMessage parentMessage = this.eventManager.MessageHandler.SubmitMessage(new CannotShowEventsDialog());
                 torneTec.Common.MessageHandler.IMessage detailMessage = this.eventManager.MessageHandler.SubmitMessage(new InternalError(ex.Message), parentMessage);
-                this.eventManager.MessageHandler.DisplayMessages(parentMessage, detailMessage, torneTec.Common.Automation.Events.Properties.Resources.MessageBoxTitle);
+                this.eventManager.MessageHandler.DisplayMessages(parentMessage, detailMessage, Properties.Resources.MessageBoxTitle);
                 throw;
             }
 

@@ -195,7 +195,7 @@ namespace torneTec.Common.Automation.Events.Dialog
     /// Created once per configuration and exposed read-only through DialogState, so callers share
     /// one state object.
     /// </summary>
-    private torneTec.Common.Automation.Events.Dialog.EventsDialogState dialogState = new torneTec.Common.Automation.Events.Dialog.EventsDialogState();
+    private EventsDialogState dialogState = new EventsDialogState();
 
     /// <summary>
     /// available event contexts

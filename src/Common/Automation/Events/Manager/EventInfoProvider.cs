@@ -314,7 +314,7 @@ namespace torneTec.Common.Automation.Events.Manager
     private static Type GetComEventInterface(IEventSourceInformation eventSource, Type clrEventInterface)
     {
       Type comEventInterface = null;
-      Type type = ((object)eventSource).GetType();
+      Type type = eventSource.GetType();
       object[] attributes = type.GetCustomAttributes(typeof(ComSourceInterfacesAttribute), false);
       if (attributes != null && attributes.Length > 0)
       {
@@ -415,7 +415,7 @@ namespace torneTec.Common.Automation.Events.Manager
     /// <returns></returns>
     private static Type GetClrEventInterface(IEventSourceInformation eventSource)
     {
-      Type eventInterface = ((object)eventSource).GetType();
+      Type eventInterface = eventSource.GetType();
       object[] attributes = eventInterface.GetCustomAttributes(typeof(CLRAutomationEventInterfaceAttribute), false);
       if (attributes != null && attributes.Length > 0)
       {

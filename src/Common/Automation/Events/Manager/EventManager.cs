@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 
+using torneTec.AutomationEventServices.Messages;
+
 using torneTec.Common.Automation.Events.Context;
 using torneTec.Common.Automation.Events.Sink;
 using torneTec.Common.LicenseManager;
 using torneTec.Common.FeatureManager;
+using torneTec.Common.MessageHandler.DotNetAdapter;
 
 namespace torneTec.Common.Automation.Events.Manager
 {
@@ -29,7 +32,7 @@ namespace torneTec.Common.Automation.Events.Manager
         IEventInvoker eventInvoker;
         IEventCodeServices codeServices;
         private EventInfoProvider eventInfoProvider = new EventInfoProvider();
-        private torneTec.Common.MessageHandler.DotNetAdapter.MessageHandlerBase messageHandler = new torneTec.Common.MessageHandler.DotNetAdapter.MessageHandlerBase();
+        private MessageHandlerBase messageHandler = new MessageHandlerBase();
         private IDSLicenseManager licenseManager;
         private string automationLicense;
         private IDSFeatureManager featureManager;
@@ -48,7 +51,7 @@ namespace torneTec.Common.Automation.Events.Manager
             }
         }
 
-        internal torneTec.Common.MessageHandler.DotNetAdapter.MessageHandlerBase MessageHandler
+        internal MessageHandlerBase MessageHandler
         {
             get
             {
@@ -143,7 +146,7 @@ namespace torneTec.Common.Automation.Events.Manager
             // The id is the context's position in the list. This holds only because contexts are
             // appended and never removed.
             ContextId contextId = ContextId.Create(this.contexts.Count);
-            EventContext context = new EventContext(contextName, contextId, displayName, rootObject, this.eventInvoker, this.codeServices, this.advisedSinkManager, (IEventInfoProvider)eventInfoProvider, messageHandler);
+            EventContext context = new EventContext(contextName, contextId, displayName, rootObject, this.eventInvoker, this.codeServices, this.advisedSinkManager, eventInfoProvider, messageHandler);
             // Subscribing before the context is added means no edit made through the manager is
             // missed. The context keeps this manager alive through the handler.
             context.EventContextModified += new EventContextModifiedHandler(OnEventContextModified);
@@ -181,7 +184,7 @@ namespace torneTec.Common.Automation.Events.Manager
                     }
                     catch (System.Xml.XmlException xmlException)
                     {
-                        this.messageHandler.SubmitAndForgetMessage(new global::torneTec.AutomationEventServices.Messages.EventsFileFormatError(contextName, xmlException.Message));
+                        this.messageHandler.SubmitAndForgetMessage(new EventsFileFormatError(contextName, xmlException.Message));
                         throw;
                     }
                 }
