@@ -1362,8 +1362,9 @@ namespace torneTec.Common.Automation.Events.Dialog
 
         #region / source code synchronization management /
         /// <summary>
-        /// Finds the handler for the function at or after the caret and selects it in the tree. The
-        /// search first goes toward the end of the file, then from the caret back toward the start.
+        /// Finds the handler for the function at or before the caret and selects it in the tree. The
+        /// search first goes from the end of the caret's row back toward the start of the file, then
+        /// from the caret's row toward the end.
         /// Definitions that match no connection are skipped. The editor selection is restored
         /// afterwards.
         /// </summary>
@@ -1379,14 +1380,11 @@ namespace torneTec.Common.Automation.Events.Dialog
 
                 bool functionNameFoundInTree = false;
 
-                // Search to the end
+                // Search backwards from the end of the caret's row to the beginning
                 editor.Select(originalStartRow, 0, originalStartRow, 0);
                 while (false == functionNameFoundInTree)
                 {
-                    // The call passes false, and FindNextFunctionDefinition compares positions
-                    // with the searchForward branch when that value is true. So this first loop
-                    // runs the "before caret" branch, and the loop at the second call site runs
-                    // the "after caret" branch. Each loop stops when no further def line is found.
+                    // Each loop stops when no further def line is found.
                     string functionNameInFocus = FindNextFunctionDefinition(false);
                     if(String.IsNullOrEmpty(functionNameInFocus))
                     {
@@ -1397,7 +1395,7 @@ namespace torneTec.Common.Automation.Events.Dialog
 
                 if (false == functionNameFoundInTree)
                 {
-                    // Go back to (original) cursor position and search backwards to the beginning
+                    // Go back to the start of the (original) caret's row and search to the end
                     editor.Select(originalStartRow, 1, originalStartRow, 1);
                     while (false == functionNameFoundInTree)
                     {

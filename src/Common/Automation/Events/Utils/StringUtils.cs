@@ -31,7 +31,7 @@ namespace torneTec.Common.Automation.Events.Utils
       }
       else if (0 <= text.IndexOf('\r'))
       {
-        // Text with no line break at all gets the Windows default.
+        // A lone "\r" gives "\r"; text with no line break at all keeps the Windows default.
         eol = "\r";
       }
 
