@@ -724,7 +724,7 @@ namespace torneTec.Common.Automation.Events.Context
         #region Copying a context
 
         /// <summary>
-        /// Adviser an IEventSourceInformation object to receive events.
+        /// Advises an IEventSourceInformation object to receive events.
         /// </summary>
         /// <param name="eventSource">Event source to be advised</param>
         /// <returns>Either a new sink object, or the existing one connected to the same IEventSource pointer.</returns>
@@ -855,18 +855,18 @@ namespace torneTec.Common.Automation.Events.Context
                 else
                 {
                     //Try to recover last code
-                    string reason2;
+                    string recoveryReason;
                     if (isInitiallyValidCode)
                     {
                         // Restores the earlier code in the interpreter.
-                        isValidCode = eventInvoker.ReloadContext(Name, Code, out reason2);
+                        isValidCode = eventInvoker.ReloadContext(Name, Code, out recoveryReason);
                     }
                     //In case of an error invalidate the code (the fallback code might be invalid as well (cannot be checked))
                     if (!IsValidCode)
                     {
                         // When recovery fails or is skipped, empty code runs so that nothing
                         // invalid stays active in the interpreter.
-                        eventInvoker.ReloadContext(Name, string.Empty, out reason2);
+                        eventInvoker.ReloadContext(Name, string.Empty, out recoveryReason);
                     }
 
                     // Unlike the Code setter, this reports rejection as a COMException for

@@ -106,7 +106,7 @@ namespace torneTec.Common.Automation.Events.Manager
     #endregion
 
     /// <summary>
-    /// Adviser ComEvents.
+    /// Advises the COM events.
     /// </summary>
     /// <param name="eventSource">The event source.</param>
     /// <param name="eventSink">The event sink.</param>
@@ -131,7 +131,7 @@ namespace torneTec.Common.Automation.Events.Manager
     }
 
     /// <summary>
-    /// Unadviser ComEvents.
+    /// Unadvises the COM events.
     /// </summary>
     /// <param name="eventSource">The event source.</param>
     /// <param name="cookie">Token for lifetime control of event sink.</param>
@@ -273,7 +273,7 @@ namespace torneTec.Common.Automation.Events.Manager
     }
 
     /// <summary>
-    /// CLRs the event infos.
+    /// Gets the event info of the named event.
     /// </summary>
     /// <param name="eventSource">The event source.</param>
     /// <param name="name">The name.</param>
